@@ -254,14 +254,14 @@ namespace SOLMERA.CDRService
 
             _logger.Info("CDR kayıtları okunuyor...");
 
-            // TcpClient.Connected only reflects the last I/O, so a silent drop may be noticed only
-            // when a read fails.
+            // TcpClient.Connected only reflects the last I/O, so a drop is noticed by a read: a
+            // socket that polls readable with no data available has been closed by the switchboard.
             while (_running && _tcpClient != null && _tcpClient.Connected)
             {
                 try
                 {
                     // Veri varsa oku
-                    if (_stream.DataAvailable)
+                    if (_stream.DataAvailable || _tcpClient.Client.Poll(0, SelectMode.SelectRead))
                     {
                         // Polling DataAvailable with a 100 ms sleep keeps Read from blocking. This
                         // lets the _running check run about ten times a second while idle.
@@ -296,6 +296,11 @@ namespace SOLMERA.CDRService
                                 // above.
                                 ProcessCDRLine(lines[i]);
                             }
+                        }
+                        else
+                        {
+                            // Santral bağlantıyı kapattı
+                            break;
                         }
                     }
                     else
