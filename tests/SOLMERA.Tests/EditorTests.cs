@@ -149,9 +149,8 @@ foo = bar
         [Fact]
         public void OpenFileHandsTheConfigPathToNotepad()
         {
-            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "solmera-notepad-" + Guid.NewGuid())).FullName;
+            var dir = ScriptDir("notepad.exe", "echo \"$1\" > \"$(dirname \"$0\")/received.txt\"");
             var received = Path.Combine(dir, "received.txt");
-            WriteScript(Path.Combine(dir, "notepad.exe"), $"echo \"$1\" > {received}");
             using (var form = Show())
             {
                 WithPath(dir + ":" + Environment.GetEnvironmentVariable("PATH"), () => Click(form, "Dosyayı Aç"));
@@ -189,8 +188,7 @@ foo = bar
         [Fact]
         public void RestartReportsAServiceThatNetCouldNotRestart()
         {
-            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "solmera-net-" + Guid.NewGuid())).FullName;
-            WriteScript(Path.Combine(dir, "net.exe"),
+            var dir = ScriptDir("net.exe",
                 "[ \"$2\" = wampapache64 ] && [ \"$1\" = start ] && { echo 'System error 5 has occurred.'; echo; echo 'Access is denied.'; exit 2; }\nexit 0");
             string result = null;
 
@@ -248,10 +246,16 @@ foo = bar
             }
         }
 
-        private static void WriteScript(string path, string body)
+        /// <summary>
+        /// A new folder holding one executable shell script, to put first on PATH.
+        /// </summary>
+        private static string ScriptDir(string name, string body)
         {
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "solmera-" + Guid.NewGuid())).FullName;
+            var path = Path.Combine(dir, name);
             File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
             System.Diagnostics.Process.Start("chmod", $"+x {path}").WaitForExit();
+            return dir;
         }
 
         private static TextBox Field(Control parent, string name) => Find<TextBox>(parent, c => c.Name == name);

@@ -62,8 +62,7 @@ namespace SOLMERA.Tests
         {
             StartProcess();
             WaitFor(() => Output.Contains("Config dosyası bulunamadı"));
-            _process.StandardInput.Write("x");
-            _process.StandardInput.Flush();
+            Press("x");
 
             Assert.True(_process.WaitForExit(10000));
             Assert.False(Directory.Exists(Path.Combine(_dir, "logs")));
@@ -79,8 +78,7 @@ namespace SOLMERA.Tests
 
             Start(("db_port", closedPort.ToString()));
             WaitFor(() => Log.Contains("Veritabanı bağlantısı başarısız!"));
-            _process.StandardInput.Write("x");
-            _process.StandardInput.Flush();
+            Press("x");
 
             Assert.True(_process.WaitForExit(10000));
             Assert.DoesNotContain("Santrale bağlanılıyor", Log);
@@ -214,8 +212,7 @@ namespace SOLMERA.Tests
             using (var switchboard = Accept())
             {
                 WaitFor(() => Log.Contains("CDR kayıtları okunuyor..."));
-                _process.StandardInput.Write("\u0003");
-                _process.StandardInput.Flush();
+                Press("\u0003");
 
                 Assert.True(_process.WaitForExit(10000));
                 Assert.Equal(0, switchboard.GetStream().Read(new byte[16], 0, 16));
@@ -228,13 +225,21 @@ namespace SOLMERA.Tests
         {
             if (_process != null && !_process.HasExited)
             {
-                _process.StandardInput.Write("\u0003");
-                _process.StandardInput.Flush();
+                Press("\u0003");
                 if (!_process.WaitForExit(5000))
                     _process.Kill();
             }
             _listener.Stop();
             Directory.Delete(_dir, true);
+        }
+
+        /// <summary>
+        /// Types on the service's terminal: a key for ReadKey, or Ctrl+C.
+        /// </summary>
+        private void Press(string keys)
+        {
+            _process.StandardInput.Write(keys);
+            _process.StandardInput.Flush();
         }
 
         private string Output
