@@ -280,11 +280,11 @@ namespace SOLMERA.CDRService
                             receivedData.Clear();
 
                             // Tamamlanmamış satırı sakla (son satır tamamlanmamış olabilir)
-                            if (!received.EndsWith("\r") && !received.EndsWith("\n") && lines.Length > 0)
+                            if (!received.EndsWith("\n") && lines.Length > 0)
                             {
-                                // Only the unfinished tail is carried over. It is prepended to the
-                                // next chunk, so a record split across two reads is parsed once as
-                                // a whole line.
+                                // Only the unfinished tail is carried over, a trailing CR whose LF
+                                // is still to come included. It is prepended to the next chunk, so a
+                                // record split across two reads is parsed once as a whole line.
                                 receivedData.Append(lines[lines.Length - 1]);
                             }
 
@@ -1669,10 +1669,10 @@ namespace SOLMERA.CDRService
                         continue;
                     }
 
-                    // Cevaplayan abone ("==>STA:" veya "==>STA" sonrası)
+                    // Cevaplayan abone ("==>STA:", "==>STA" veya "==> STA:" sonrası)
                     if (i > 0 && answeredSubscriber == null && 
                         System.Text.RegularExpressions.Regex.IsMatch(part, @"^\d+$") &&
-                        (parts[i - 1].Trim() == "==>STA:" || parts[i - 1].Trim() == "==>STA"))
+                        (parts[i - 1].Trim() == "==>STA:" || parts[i - 1].Trim() == "==>STA" || parts[i - 1].Trim() == "STA:"))
                     {
                         answeredSubscriber = part;
                         _logger.Debug($"[EMERGENCY] Acil çağrıyı cevaplayan abone bulundu: {answeredSubscriber}");

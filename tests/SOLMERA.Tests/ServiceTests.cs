@@ -185,10 +185,14 @@ namespace SOLMERA.Tests
         [Fact]
         public void StoresEmergencyCalls()
         {
-            Feed("EMERGENZA : 227 ==>STA: 234 !!! (WL) D)08/09/25 S)22:40");
+            Feed("EMERGENZA : 227 ==>STA: 234 !!! (WL) D)08/09/25 S)22:40",
+                 "ESP: EMERGENZA  : 228 ==> STA: 235 !!! (WL) D)08/09/25 S)22:45");
 
-            Assert.Equal(new[] { "227|234|2025-09-08 22:40:00|EMERGENZA : 227 ==>STA: 234 !!! (WL) D)08/09/25 S)22:40" },
-                Rows("SELECT caller_subscriber, answered_subscriber, call_date, raw_data FROM emergency_call_logs"));
+            Assert.Equal(new[]
+            {
+                "227|234|2025-09-08 22:40:00|EMERGENZA : 227 ==>STA: 234 !!! (WL) D)08/09/25 S)22:40",
+                "228|235|2025-09-08 22:45:00|ESP: EMERGENZA  : 228 ==> STA: 235 !!! (WL) D)08/09/25 S)22:45"
+            }, Rows("SELECT caller_subscriber, answered_subscriber, call_date, raw_data FROM emergency_call_logs ORDER BY id"));
         }
 
         [Fact]
@@ -304,16 +308,21 @@ reconnect_interval = 1
         }
 
         /// <summary>
-        /// Starts the service, sends the lines as the switchboard and waits until a last line has been
-        /// handled, so that every earlier line has been stored or skipped.
+        /// Starts the service, sends the lines as the switchboard once the service has skipped its first
+        /// two seconds, and waits until a last line has been handled, so that every earlier line has been
+        /// stored or skipped. The first line's CR and LF go in two writes, as a chunk may split them.
         /// </summary>
         private void Feed(params string[] lines)
         {
             Start();
             using (var switchboard = Accept())
             {
+                WaitFor(() => Log.Contains("İlk sistem mesajları atlandı"));
                 var data = Encoding.ASCII.GetBytes(string.Join("\r\n", lines.Concat(new[] { End })) + "\r\n");
-                switchboard.GetStream().Write(data, 0, data.Length);
+                var split = Array.IndexOf(data, (byte)'\n');
+                switchboard.GetStream().Write(data, 0, split);
+                Thread.Sleep(500);
+                switchboard.GetStream().Write(data, split, data.Length - split);
                 WaitFor(() => Log.Contains("Geçersiz CDR formatı: " + End));
             }
         }
