@@ -217,6 +217,8 @@ namespace SOLMERA.CDRService
                 
                 // İlk 2 saniye gelen mesajları atla (bunlar genelde sistem mesajları)
                 System.Threading.Thread.Sleep(2000);
+                while (_stream.DataAvailable)
+                    _stream.Read(new byte[4096], 0, 4096);
                 _initialMessagesSkipped = true;
                 _logger.Info("İlk sistem mesajları atlandı, CDR kayıtları işlenmeye başlanıyor...");
                 return true;
