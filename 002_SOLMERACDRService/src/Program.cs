@@ -59,7 +59,7 @@ namespace SOLMERA.CDRService
             string logFolder = _config.Get("PATHS", "logs_folder", "C:\\solmera\\cdr_service\\logs");
             if (!Path.IsPathRooted(logFolder))
             {
-                logFolder = Path.Combine("C:\\solmera\\cdr_service\\logs");
+                logFolder = Path.Combine("C:\\solmera\\cdr_service", logFolder);
             }
             Directory.CreateDirectory(logFolder);
             string logFile = Path.Combine(logFolder, $"cdr_reader_{DateTime.Now:yyyyMMdd}.log");
